@@ -60,7 +60,7 @@ namespace FromMySQL
                     lastIDsAgent.Append(upd[1]);
                 }
                 if (lastentid == "")
-                    lastentid = Program.GetDataTable("select max(id) from ent", Program.connectionStringRE).Rows[0][0].ToString();                
+                    lastentid = Program.GetDataTable("select coalesce(max(id),0) from ent", Program.connectionStringRE).Rows[0][0].ToString();                
 
 
                 List<string> textindexfields = new List<string>();
@@ -110,7 +110,7 @@ namespace FromMySQL
                 textindexfields.Add("last_name");
                 textindexfields.Add("agent_points");
 
-                maxID = int.Parse(Program.GetDataTable("select max(id) from ent", Program.connectionStringRE).Rows[0][0].ToString());                
+                maxID = int.Parse(Program.GetDataTable("select coalesce(max(id),0) from ent", Program.connectionStringRE).Rows[0][0].ToString());                
                 maxID++;
                 int counter = 0;
 
@@ -134,11 +134,11 @@ namespace FromMySQL
                         else
                         {
                             
-                            var url = "http://203.0.113.10/?auth=YOUR_AUTH_TOKEN&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20");
+                            var url = Program.exportServiceUrl + "?auth=YOUR_AUTH_TOKEN&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20");
                             rectype = "listing";
                             if (counter % 2 == 0)
                             {
-                                url = "http://203.0.113.10/?auth=YOUR_AUTH_TOKEN&t=agent&zmysql=" + updatedAgent.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20");
+                                url = Program.exportServiceUrl + "?auth=YOUR_AUTH_TOKEN&t=agent&zmysql=" + updatedAgent.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20");
                                 rectype = "agent";
                             }
                             try
@@ -495,7 +495,7 @@ namespace FromMySQL
                         Bank(rese.ToString(), rectype);                        
 
                         //пишем дату последнего релевантного объекта                             
-                        lastentid = Program.GetDataTable("select max(id) from ent", Program.connectionStringRE).Rows[0][0].ToString();
+                        lastentid = Program.GetDataTable("select coalesce(max(id),0) from ent", Program.connectionStringRE).Rows[0][0].ToString();
                         if (rectype == "listing")
                             File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\syncstate.txt", updated + "\r\n" + lastIDs.ToString() + "\r\n\r\n" + lastentid + "\r\n\r\nRowcount:" + u);
                         if (rectype == "agent")

@@ -92,7 +92,7 @@ namespace FromMySQL
                     {
                         res =
                             new WebClient().DownloadString(
-                                "http://203.0.113.10/?t=agent&zmysql=" + lastDate.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20") + "&lastids=" + sbLastIds.ToString().Replace(" ", ""));
+                                Program.exportServiceUrl + "?t=agent&zmysql=" + lastDate.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20") + "&lastids=" + sbLastIds.ToString().Replace(" ", ""));
                     }
                     catch (Exception ex)
                     {
@@ -100,7 +100,7 @@ namespace FromMySQL
                             sbLastIds.Length = 0;
                             res =
                             new WebClient().DownloadString(
-                                "http://203.0.113.10/?t=agent&zmysql=" + lastDate.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20") + "&lastids=" + sbLastIds.ToString().Replace(" ", ""));
+                                Program.exportServiceUrl + "?t=agent&zmysql=" + lastDate.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20") + "&lastids=" + sbLastIds.ToString().Replace(" ", ""));
                         }
                     }
 

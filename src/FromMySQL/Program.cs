@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -8,8 +9,9 @@ namespace FromMySQL
 {
     class Program
     {
-        public static string connectionStringRE = @"Data Source=.\MSSQLSERVER2012;Initial Catalog=NC;user=sa;password=<password>";
-        public static string connectionStringMaster = @"Data Source=10.0.0.201\MSSQLSERVER2012;Initial Catalog=NC;user=sa;password=<password>";
+        public static string connectionStringRE = ConfigurationManager.ConnectionStrings["RE"].ConnectionString;
+        public static string connectionStringMaster = ConfigurationManager.ConnectionStrings["Master"].ConnectionString;
+        public static string exportServiceUrl = ConfigurationManager.AppSettings["ExportService"];
         static void Main(string[] args)
         {
             FromMySQL.Update();

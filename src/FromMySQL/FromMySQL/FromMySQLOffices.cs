@@ -80,12 +80,12 @@ namespace FromMySQL
                         string downloadedString = "";
                         try
                         {
-                            downloadedString = new WebClient().DownloadString("http://203.0.113.10/?t=office&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss") + "&lastids=" + CurrentRows.ToString());
+                            downloadedString = new WebClient().DownloadString(Program.exportServiceUrl + "?t=office&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss") + "&lastids=" + CurrentRows.ToString());
                         }
                         catch(Exception)
                         {
                             CurrentRows.Clear();
-                            downloadedString = new WebClient().DownloadString("http://203.0.113.10/?t=office&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss") + "&lastids=" + CurrentRows.ToString());
+                            downloadedString = new WebClient().DownloadString(Program.exportServiceUrl + "?t=office&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss") + "&lastids=" + CurrentRows.ToString());
                         }
                         
                         Console.WriteLine("==============");
