@@ -15,6 +15,7 @@ namespace FromMySQL.Tests
             int sqlPort = StandIns.FreePort(), exportPort = StandIns.FreePort();
             string re = StandIns.ConnectionString(sqlPort);
             string feed = Path.Combine(dir, "feed");
+            string state = Path.Combine(dir, "app", "\\syncstate.txt");
             StandIns.WriteFeed(feed, "agent", @"
 id:7701
 updated:2026-11-01 08:00:00
@@ -78,7 +79,6 @@ sold_on:pending");
                 Program.GetDataTable("insert into ent_sample (MySQLID, abbreviated, address, active) values('2190', 'TX', '90 Gone Rd', '1')", re);
 
                 string program = StandIns.CopyProgram(dir, sqlPort, StandIns.FreePort(), exportPort);
-                string state = Path.Combine(dir, "app", "\\syncstate.txt");
                 Run run = StandIns.Start(0, dir, "dotnet", program);
                 // agents come on the first fetch, listings on the next, after a 30 s sleep
                 bool synced = StandIns.WaitFor(() => File.Exists(state), 90);
@@ -116,7 +116,7 @@ sold_on:pending");
                 Assert.Empty(StandIns.Rows("select * from ent_sample where MySQLID='2190'", re));
             }
 
-            string[] listingState = File.ReadAllText(Path.Combine(dir, "app", "\\syncstate.txt")).Split("\r\n");
+            string[] listingState = File.ReadAllText(state).Split("\r\n");
             Assert.Equal(new DateTime(2026, 11, 2, 9, 7, 0), DateTime.Parse(listingState[0]));
             Assert.True(File.Exists(Path.Combine(dir, "app", "\\syncstateagent.txt")));
 
