@@ -514,6 +514,7 @@ namespace FromMySQL
 
                     catch (Exception ex1)
                     {
+                        Console.WriteLine(ex1.Message);
                         lastIDs.Length = 0;
                         lastIDsAgent.Length = 0;
                         recents.Clear();
@@ -524,6 +525,7 @@ namespace FromMySQL
             }
             catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
                 lastIDs.Length = 0;
                 lastIDsAgent.Length = 0;
                 recents.Clear();

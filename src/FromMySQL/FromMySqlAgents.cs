@@ -228,7 +228,7 @@ namespace FromMySQL
                                     {
                                         var c = we;
                                         var key = c.Key.ToLower();
-                                        var val = c.Value.Replace("'", "''");
+                                        var val = c.Value;
                                         if (key == "id")
                                         {
                                             key = "MySQLID";
@@ -348,13 +348,14 @@ namespace FromMySQL
                 }
                 catch (Exception ex)
                 {
+                    Console.WriteLine(ex.Message);
                     sbLastIds.Length = 0;
                     listHash.Clear();
                 }
             }
             catch (Exception ex)
             {
-
+                Console.WriteLine(ex.Message);
 
 
                 sbLastIds.Length = 0;

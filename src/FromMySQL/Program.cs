@@ -47,7 +47,7 @@ namespace FromMySQL
 
                     Console.WriteLine(ex.Message);
 
-                    ExecuteSQL("re_seed", cs);
+                    if (sql != "re_seed") ExecuteSQL("re_seed", cs);
                     Thread.Sleep(2000);
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace FromMySQL.Tests
@@ -70,6 +71,13 @@ abbreviated:CO
 address:33 Pearl St
 sold_on:pending");
 
+            string program = StandIns.CopyProgram(dir, sqlPort, StandIns.FreePort(), exportPort);
+            Run run = StandIns.Start(0, dir, "dotnet", program);
+            // the local database is not up yet: the program waits for it, trying again every 2 s
+            Assert.True(StandIns.WaitFor(() => run.Output.Contains("Could not open a connection"), 30), run.Output);
+            Thread.Sleep(4000);
+            int tries = run.Output.Split("Could not open a connection").Length - 1;
+
             using (StandIns.SqlServer(sqlPort, Path.Combine(dir, "nc.db")))
             using (StandIns.ExportServer(exportPort, feed))
             {
@@ -78,11 +86,10 @@ sold_on:pending");
                 Program.GetDataTable("insert into ent (MySQLID, abbreviated, address, active, samplegroup) values('2190', 'TX', '90 Gone Rd', '1', 2)", re);
                 Program.GetDataTable("insert into ent_sample (MySQLID, abbreviated, address, active) values('2190', 'TX', '90 Gone Rd', '1')", re);
 
-                string program = StandIns.CopyProgram(dir, sqlPort, StandIns.FreePort(), exportPort);
-                Run run = StandIns.Start(0, dir, "dotnet", program);
                 // agents come on the first fetch, listings on the next, after a 30 s sleep
                 bool synced = StandIns.WaitFor(() => File.Exists(state), 90);
                 run.Dispose();
+                Assert.True(tries <= 3, tries + " tries in 4 s");
                 Assert.True(synced, "no listing sync state:\n" + run.Output);
                 Assert.Contains("==============", run.Output);
                 Assert.Contains("inserted", run.Output);
@@ -129,6 +136,32 @@ sold_on:pending");
                 Assert.Contains("id:7701\r\n", agents);
                 Assert.Contains("id:2205\r\n", listings);
             }
+            StandIns.Delete(dir);
+        }
+
+        [Fact]
+        public void ReportsWhatStopsASync()
+        {
+            string dir = StandIns.NewFolder("report");
+            int sqlPort = StandIns.FreePort(), exportPort = StandIns.FreePort();
+            string program = StandIns.CopyProgram(dir, sqlPort, StandIns.FreePort(), exportPort);
+
+            // a sync state that is no date stops the program at its start
+            File.WriteAllText(Path.Combine(dir, "app", "\\syncstate.txt"), "never\r\n\r\n\r\n0");
+            using (Run run = StandIns.Start(0, dir, "dotnet", program))
+            {
+                Assert.True(run.Process.WaitForExit(30000));
+                run.Process.WaitForExit();
+                Assert.Contains("'never'", run.Output);
+            }
+
+            // an agent whose updated is no date stops its batch each time
+            File.Delete(Path.Combine(dir, "app", "\\syncstate.txt"));
+            StandIns.WriteFeed(Path.Combine(dir, "feed"), "agent", "id:7701\nupdated:garbage");
+            using (StandIns.SqlServer(sqlPort, Path.Combine(dir, "nc.db")))
+            using (StandIns.ExportServer(exportPort, Path.Combine(dir, "feed")))
+            using (Run run = StandIns.Start(0, dir, "dotnet", program))
+                Assert.True(StandIns.WaitFor(() => run.Output.Contains("'garbage'"), 30), run.Output);
             StandIns.Delete(dir);
         }
     }

@@ -164,6 +164,23 @@ namespace FromMySQL.Tests
             return true;
         }
 
+        // Runs action with this process's console going to a string; answers whether it holds text within 30 s.
+        public static bool WritesToConsole(string text, Action action)
+        {
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                action();
+                return WaitFor(() => { lock (Console.Out) return output.ToString().Contains(text); }, 30);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
         // Rows of a query, through the program's own Program.GetDataTable.
         public static DataRowCollection Rows(string sql, string connectionString)
         {

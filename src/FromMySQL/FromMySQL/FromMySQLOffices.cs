@@ -94,6 +94,7 @@ namespace FromMySQL
                         Dictionary<string, string> project = new Dictionary<string, string>();
                         projects.Add(project);
                         int rowcount = 0;
+                        bool skipdelete = false;
                         foreach (string row in rows)
                         {
                             if (row == "[itemend]")
@@ -156,7 +157,7 @@ namespace FromMySQL
                                 string md5 = CalculateMD5Hash(editado.ToString());
                                 fields.Add("hash", md5);
                                 string query = "select * from ents where MySQLID='" + keyG.Replace("'", "''") + "'";
-                                if (rowcount > 15 || Program.GetDataTable(query, Program.connectionStringRE).Rows.Count == 0)
+                                if ((skipdelete && rowcount > 15) || Program.GetDataTable(query, Program.connectionStringRE).Rows.Count == 0)
                                 {
                                     StringBuilder columns = new StringBuilder();
                                     StringBuilder values = new StringBuilder();
@@ -198,13 +199,13 @@ namespace FromMySQL
                     }
                     catch (Exception ex)
                     {
-                        
+                        Console.WriteLine(ex.Message);
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Console.WriteLine(ex.Message);
             }
         }
 
