@@ -17,15 +17,14 @@ namespace FromMySQL
         public static void Update()
         {
             DateTime updated = new DateTime();
-            StringBuilder CurrentRows = new StringBuilder();
+            StringBuilder lastIDs = new StringBuilder();
             try
             {
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\syncstateoffices.txt"))
                 {
                     string[] parts = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\syncstateoffices.txt").Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                     updated = DateTime.Parse(parts[0]);
-                    string editado = parts[1];
-                    CurrentRows.Append(parts[1]);
+                    lastIDs.Append(parts[1]);
                 }
 
                 List<string> publicFields = new List<string>();
@@ -80,83 +79,83 @@ namespace FromMySQL
                         string downloadedString = "";
                         try
                         {
-                            downloadedString = new WebClient().DownloadString(Program.exportServiceUrl + "?t=office&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss") + "&lastids=" + CurrentRows.ToString());
+                            downloadedString = new WebClient().DownloadString(Program.exportServiceUrl + "?t=office&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss") + "&lastids=" + lastIDs.ToString());
                         }
                         catch(Exception)
                         {
-                            CurrentRows.Clear();
-                            downloadedString = new WebClient().DownloadString(Program.exportServiceUrl + "?t=office&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss") + "&lastids=" + CurrentRows.ToString());
+                            lastIDs.Clear();
+                            downloadedString = new WebClient().DownloadString(Program.exportServiceUrl + "?t=office&zmysql=" + updated.ToString("yyyy-MM-dd HH:mm:ss") + "&lastids=" + lastIDs.ToString());
                         }
                         
                         Console.WriteLine("==============");
-                        List<Dictionary<string, string>> projects = new List<Dictionary<string, string>>();
+                        List<Dictionary<string, string>> offices = new List<Dictionary<string, string>>();
                         string[] rows = downloadedString.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                        Dictionary<string, string> project = new Dictionary<string, string>();
-                        projects.Add(project);
+                        Dictionary<string, string> office = new Dictionary<string, string>();
+                        offices.Add(office);
                         int rowcount = 0;
                         bool skipdelete = false;
                         foreach (string row in rows)
                         {
                             if (row == "[itemend]")
                             {
-                                project = new Dictionary<string, string>();
-                                projects.Add(project);
+                                office = new Dictionary<string, string>();
+                                offices.Add(office);
                                 continue;
                             }
                             string key = row.Substring(0, row.IndexOf(':'));
                             string value = row.Substring(row.IndexOf(':') + 1);
 
-                            if (!project.ContainsKey(key))
-                                project.Add(key, value);
+                            if (!office.ContainsKey(key))
+                                office.Add(key, value);
                         }
-                        foreach (var project1 in projects)
+                        foreach (var entry in offices)
                         {
-                            if (project1.Count == 0)
+                            if (entry.Count == 0)
                                 continue;
                             rowcount++;
                             Dictionary<string, string> fields = new Dictionary<string, string>();
-                            StringBuilder editado = new StringBuilder();
-                            string keyG = "";
-                            string stateL = "";
-                            string activo = "";
-                            foreach (KeyValuePair<string, string> kv in project1)
+                            StringBuilder textindex = new StringBuilder();
+                            string id = "";
+                            string state = "";
+                            string status = "";
+                            foreach (KeyValuePair<string, string> kv in entry)
                             {
-                                string insertedKey = kv.Key.ToLower();
-                                if (!fields.ContainsKey(insertedKey))
+                                string name = kv.Key.ToLower();
+                                if (!fields.ContainsKey(name))
                                 {
-                                    fields.Add(insertedKey, kv.Value);
-                                    if (insertedKey == "id")
+                                    fields.Add(name, kv.Value);
+                                    if (name == "id")
                                     {
-                                        keyG = "o_" + kv.Value;
+                                        id = "o_" + kv.Value;
                                     }
-                                    if (insertedKey == "updated")
+                                    if (name == "updated")
                                     {
                                         updated = DateTime.Parse(kv.Value);
                                     }
-                                    if (insertedKey == "abbreviated")
+                                    if (name == "abbreviated")
                                     {
-                                        stateL = kv.Value;
+                                        state = kv.Value;
                                     }
-                                    if (insertedKey == "active")
+                                    if (name == "active")
                                     {
-                                        string valu = kv.Value.ToLower();
-                                        activo = (valu == "1" || valu == "true") ? "active" : "inactive";
+                                        string act = kv.Value.ToLower();
+                                        status = (act == "1" || act == "true") ? "active" : "inactive";
                                     }
-                                    if (publicFields.Contains(insertedKey))
+                                    if (publicFields.Contains(name))
                                     {
-                                        editado.Append(kv.Value + ". ");
+                                        textindex.Append(kv.Value + ". ");
                                     }
                                 }
                             }
-                            if (keyG != "" && stateL != "")
+                            if (id != "" && state != "")
                             {
 
-                                if (rowcount > projects.Count - 5)
-                                    CurrentRows.Append(", " + keyG);
+                                if (rowcount > offices.Count - 5)
+                                    lastIDs.Append(", " + id);
 
-                                string md5 = CalculateMD5Hash(editado.ToString());
-                                fields.Add("hash", md5);
-                                string query = "select * from ents where MySQLID='" + keyG.Replace("'", "''") + "'";
+                                string hash = CalculateMD5Hash(textindex.ToString());
+                                fields.Add("hash", hash);
+                                string query = "select * from ents where MySQLID='" + id.Replace("'", "''") + "'";
                                 if ((skipdelete && rowcount > 15) || Program.GetDataTable(query, Program.connectionStringRE).Rows.Count == 0)
                                 {
                                     StringBuilder columns = new StringBuilder();
@@ -168,12 +167,12 @@ namespace FromMySQL
                                         if (column == "id")
                                         {
                                             column = "MySQLID";
-                                            value = keyG.Replace("'", "''");
+                                            value = id.Replace("'", "''");
                                         }
                                         columns.Append("[" + column.Replace("]", "]]") + "],");
                                         values.Append("'" + value + "',");
                                     }
-                                    query = "insert into ents (" + columns.ToString() + " textindex,enttypeid) values(" + values.ToString() + " '" + editado.ToString().Replace("'", "''") + "',2)";
+                                    query = "insert into ents (" + columns.ToString() + " textindex,enttypeid) values(" + values.ToString() + " '" + textindex.ToString().Replace("'", "''") + "',2)";
                                     Program.GetDataTable(query, Program.connectionStringRE);
                                     Log(DateTime.Now.Millisecond + " inserted");
                                 }
@@ -187,15 +186,15 @@ namespace FromMySQL
                                             continue;
                                         values.Append("[" + column.Replace("]", "]]") + "]='" + kv.Value.Replace("'", "''") + "',");
                                     }
-                                    values.Append("textindex='" + editado.ToString().Replace("'", "''") + "'");
-                                    query = "update ents set " + values.ToString() + " where MySQLID='" + keyG.Replace("'", "''") + "'";
+                                    values.Append("textindex='" + textindex.ToString().Replace("'", "''") + "'");
+                                    query = "update ents set " + values.ToString() + " where MySQLID='" + id.Replace("'", "''") + "'";
                                     Program.GetDataTable(query, Program.connectionStringRE);
                                     Log(DateTime.Now.Second + " updated");
                                 }
 
                             }
                         }
-                        File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\syncstateoffices.txt", updated + "\r\n" + CurrentRows.ToString() + "\r\n\r\n" + "" + "\r\n\r\nRowcount:" + rowcount);
+                        File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "\\syncstateoffices.txt", updated + "\r\n" + lastIDs.ToString() + "\r\n\r\n" + "" + "\r\n\r\nRowcount:" + rowcount);
                     }
                     catch (Exception ex)
                     {
