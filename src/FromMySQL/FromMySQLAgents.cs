@@ -15,7 +15,7 @@ namespace FromMySQL
             DateTime lastDate = new DateTime(0);
             StringBuilder sbLastIds = new StringBuilder();
 
-            List<string> listHash = new List<string>();
+            List<string> recents = new List<string>();
             try
             {
 
@@ -26,7 +26,6 @@ namespace FromMySQL
                         c.Split(new string[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries);
 
                     lastDate = DateTime.Parse(lines[0]);
-                    var pr = lines[1];
                     sbLastIds.Append(lines[1]);
 
                 }
@@ -96,12 +95,10 @@ namespace FromMySQL
                     }
                     catch (Exception ex)
                     {
-                        {
-                            sbLastIds.Length = 0;
-                            res =
-                            new WebClient().DownloadString(
-                                Program.exportServiceUrl + "?t=agent&zmysql=" + lastDate.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20") + "&lastids=" + sbLastIds.ToString().Replace(" ", ""));
-                        }
+                        sbLastIds.Length = 0;
+                        res =
+                        new WebClient().DownloadString(
+                            Program.exportServiceUrl + "?t=agent&zmysql=" + lastDate.ToString("yyyy-MM-dd HH:mm:ss").Replace(" ", "%20") + "&lastids=" + sbLastIds.ToString().Replace(" ", ""));
                     }
 
                     Console.WriteLine("==============");
@@ -125,7 +122,7 @@ namespace FromMySQL
                         sbres.Append(line + "\r\n");
                         if (line == "[itemend]")
                         {
-                            if (item.ContainsKey("id") && !listHash.Contains(item["id"]))
+                            if (item.ContainsKey("id") && !recents.Contains(item["id"]))
                             {
                                 sbres.Append(sbprops.ToString());
                             }
@@ -156,12 +153,10 @@ namespace FromMySQL
 
                         var sbprop = new StringBuilder();
                         string id = "";
-                        string statu = "";
+                        string state = "";
                         string active = "";
-                        foreach (var cc in prop)
+                        foreach (var c in prop)
                         {
-                            var c = cc;
-
                             var key = c.Key.ToLower();
 
                             if (!props.ContainsKey(key))
@@ -176,7 +171,7 @@ namespace FromMySQL
                                     lastDate = DateTime.Parse(c.Value);
                                 }
 
-                                if (key == "abbreviated") { statu = c.Value; }
+                                if (key == "abbreviated") { state = c.Value; }
                                 if (key == "active") { var v = c.Value.ToLower(); active = (v == "1" || v == "true") ? ("active") : ("inactive"); }
 
 
@@ -195,16 +190,16 @@ namespace FromMySQL
                         if (id != "")
                         {
 
-                            if (cntr > itemlist.Count - 5 && !listHash.Contains(id))
+                            if (cntr > itemlist.Count - 5 && !recents.Contains(id))
                                 sbLastIds.Append(", " + id);
-                            if (listHash.Contains(id))
+                            if (recents.Contains(id))
                             {
                                 Console.WriteLine("skipped: " + id);
                             }
                             else
                             {
-                                listHash.Add(id);
-                                while (listHash.Count > 3000) listHash.RemoveAt(0);
+                                recents.Add(id);
+                                while (recents.Count > 3000) recents.RemoveAt(0);
                                 var samplegroup = 1;
 
                                 if (long.Parse(id.Replace("a_", "")) % 100 < 5) samplegroup = 3;
@@ -224,9 +219,8 @@ namespace FromMySQL
 
                                     var sbfields = new StringBuilder();
                                     var sbvals = new StringBuilder();
-                                    foreach (var we in props)
+                                    foreach (var c in props)
                                     {
-                                        var c = we;
                                         var key = c.Key.ToLower();
                                         var val = c.Value;
                                         if (key == "id")
@@ -236,13 +230,12 @@ namespace FromMySQL
                                         }
                                         sbfields.Append("[" + key.Replace("]", "]]") + "],");
 
-                                        var val2 = val;
-                                        if (val2.Length > 128)
-                                            if (we.Key != "photo_urls" && we.Key != "public_remarks" && we.Key != "exterior_features" &&
-                                                we.Key != "interior_features" && we.Key != "fireplace_features" && we.Key != "public_remarks_summary" &&
-                                            we.Key != "property_features")
-                                                val2 = val2.Substring(0, 128);
-                                        sbvals.Append("'" + val2.Replace("'", "''") + "',");
+                                        if (val.Length > 128)
+                                            if (c.Key != "photo_urls" && c.Key != "public_remarks" && c.Key != "exterior_features" &&
+                                                c.Key != "interior_features" && c.Key != "fireplace_features" && c.Key != "public_remarks_summary" &&
+                                            c.Key != "property_features")
+                                                val = val.Substring(0, 128);
+                                        sbvals.Append("'" + val.Replace("'", "''") + "',");
 
 
 
@@ -297,13 +290,12 @@ namespace FromMySQL
 
 
                                             var val = c.Value;
-                                            var val2 = val;
-                                            if (val2.Length > 128)
+                                            if (val.Length > 128)
                                                 if (c.Key != "photo_urls" && c.Key != "public_remarks" && c.Key != "exterior_features" &&
                                                     c.Key != "interior_features" && c.Key != "fireplace_features" && c.Key != "public_remarks_summary" &&
                                                 c.Key != "property_features")
-                                                    val2 = val2.Substring(0, 128);
-                                            sbfields.Append("[" + key.Replace("]", "]]") + "]='" + val2.Replace("'", "''") + "',");
+                                                    val = val.Substring(0, 128);
+                                            sbfields.Append("[" + key.Replace("]", "]]") + "]='" + val.Replace("'", "''") + "',");
 
 
 
@@ -350,7 +342,7 @@ namespace FromMySQL
                 {
                     Console.WriteLine(ex.Message);
                     sbLastIds.Length = 0;
-                    listHash.Clear();
+                    recents.Clear();
                 }
             }
             catch (Exception ex)
@@ -359,7 +351,7 @@ namespace FromMySQL
 
 
                 sbLastIds.Length = 0;
-                listHash.Clear();
+                recents.Clear();
             }
         }
 
