@@ -121,8 +121,7 @@ namespace FromMySQL
                         string str = "";
 
 
-                        StringBuilder rese = new StringBuilder();
-                        rese.Length = 0;
+                        StringBuilder banktext = new StringBuilder();
                      
 
                         string rectype = "unknown";
@@ -170,7 +169,7 @@ namespace FromMySQL
 
                         foreach (var row in rows) //загружаем все записи, синхронизируем
                         {
-                            rese.Append(row + "\r\n");
+                            banktext.Append(row + "\r\n");
                             if (row == "[itemend]")
                             {                                
                                 
@@ -181,7 +180,7 @@ namespace FromMySQL
                                     ||
                                     (rectype == "agent" && !recentsAgent.Contains(h["id"])))))
                                 {
-                                    rese.Append(applog.ToString());
+                                    banktext.Append(applog.ToString());
                                 }
                                 
                                 applog = new StringBuilder();
@@ -212,10 +211,8 @@ namespace FromMySQL
                             string state = "";
                             string status = "";
 
-                            foreach (var column in r)
+                            foreach (var c in r)
                             {
-                                var c = column;
-
                                 var name = c.Key.ToLower();
                                 
 
@@ -329,9 +326,8 @@ namespace FromMySQL
                                         //запись новая
                                         StringBuilder fnames = new StringBuilder();
                                         StringBuilder fvalues = new StringBuilder();
-                                        foreach (var column in row)
+                                        foreach (var c in row)
                                         {
-                                            KeyValuePair<string, string> c = column;
                                             var name = c.Key.ToLower();
 
                                             var value = c.Value;
@@ -360,8 +356,7 @@ namespace FromMySQL
 
 
                                             fnames.Append("[" + name + "],");
-                                            var q = value;
-                                            if (q.Length > 128)
+                                            if (value.Length > 128)
                                             {
                                                 if (c.Key != "photo_urls"
                                                     && c.Key != "public_remarks"
@@ -371,11 +366,11 @@ namespace FromMySQL
                                                     && c.Key != "public_remarks_summary"
                                                     && c.Key != "property_features")
                                                 {
-                                                    q = q.Substring(0, 128);
+                                                    value = value.Substring(0, 128);
                                                 }
                                             }
 
-                                            fvalues.Append("'" + q.Replace("'", "''") + "',");
+                                            fvalues.Append("'" + value.Replace("'", "''") + "',");
                                         }
                                         
                                         maxID++;
@@ -418,9 +413,8 @@ namespace FromMySQL
                                     else
                                     {
                                         StringBuilder fnames = new StringBuilder();
-                                        foreach (var column in row)
+                                        foreach (var c in row)
                                         {
-                                            KeyValuePair<string, string> c = column;
                                             var name = c.Key.ToLower();
 
                                             if (name == "id")
@@ -446,10 +440,10 @@ namespace FromMySQL
 
 
                                             
-                                            var q = c.Value;
+                                            var value = c.Value;
 
 
-                                            if (q.Length > 128)
+                                            if (value.Length > 128)
                                             {
                                                 if (c.Key != "photo_urls"
                                                     && c.Key != "public_remarks"
@@ -459,14 +453,14 @@ namespace FromMySQL
                                                     && c.Key != "public_remarks_summary"
                                                     && c.Key != "property_features")
                                                 {
-                                                    q = q.Substring(0, 128);
+                                                    value = value.Substring(0, 128);
                                                 }
                                             }
 
 
 
 
-                                            fnames.Append("[" + name + "]='" + q.Replace("'", "''") + "',");
+                                            fnames.Append("[" + name + "]='" + value.Replace("'", "''") + "',");
                                         }
 
                                         fnames.Append("textindex='" + t.ToString().Replace("'", "''") + "'");
@@ -492,7 +486,7 @@ namespace FromMySQL
                         }
 
                         //чистим все, пишем в файлы
-                        Bank(rese.ToString(), rectype);                        
+                        Bank(banktext.ToString(), rectype);                        
 
                         //пишем дату последнего релевантного объекта                             
                         lastentid = Program.GetDataTable("select coalesce(max(id),0) from ent", Program.connectionStringRE).Rows[0][0].ToString();
