@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Data.SqlClient;
-using System.Data.OleDb;
 using System.Net;
 using System.Text;
 using System.Data;
